@@ -215,6 +215,13 @@ public class GameTests {
 		Assert.Equal (GameManager.GmStatus.GameOver, gm.status);
 	}
 
+	void ScoreFiveThenLose () {
+		StartGame ();
+		Spawn (2, -4.5f, 2, 3);
+		Run ("swipe 2 3");
+		ReachGameOver ();
+	}
+
 	[Fact]
 	public void AfterGameOverRetryPlaysAgainAndHomeGoesToTitle () {
 		StartGame ();
@@ -230,10 +237,7 @@ public class GameTests {
 
 	[Fact]
 	public void ShareWritesScreenshotAndSharesScore () {
-		StartGame ();
-		Spawn (2, -4.5f, 2, 3);
-		Run ("swipe 2 3");
-		ReachGameOver ();
+		ScoreFiveThenLose ();
 		Run ("press DidPressedShareButton", "wait 1.5");
 		Assert.True (File.Exists (Path.Combine (Application.persistentDataPath, "screenShot2.png")));
 		Assert.Contains ("Share: Score: 5 #calmdownprime", output.ToString ());
@@ -248,10 +252,7 @@ public class GameTests {
 
 	[Fact]
 	public void RecordsSurviveRestart () {
-		StartGame ();
-		Spawn (2, -4.5f, 2, 3);
-		Run ("swipe 2 3");
-		ReachGameOver ();
+		ScoreFiveThenLose ();
 		gm = Program.BuildScene ();
 		Run ("wait 1");
 		Assert.Equal ("0000000000000000005", Text (gm.txtMaxScore));
