@@ -337,6 +337,7 @@ public class GameManager : MonoBehaviour {
 
 		case GmStatus.MenuToTitle:
 			Utilities.HideToRight (lyrMenu, delegate() {
+				DOTween.PlayAll ();
 				Utilities.Hide (lyrWall);
 				Utilities.HideToRight (lyrHighScore);
 				Utilities.HideToRight (lyrParamB);
@@ -879,11 +880,15 @@ public class GameManager : MonoBehaviour {
 			mySequence.Append (textMesh.transform.DOScale (0.1f, 0.49f));
 		}
 
-		// objCountDown is cleared only here. StopCountDown destroys the object but leaves the
-		// reference set, and StartCountDown destroys any old one before making a new one.
+		// objCountDown is cleared only here, and only while it is still this sequence's object.
+		// StopCountDown destroys the object but leaves the reference set, and StartCountDown
+		// destroys any old one before making a new one.
+		GameObject countDown = objCountDown;
 		mySequence.OnComplete (delegate() {
-			Destroy(objCountDown);
-			objCountDown = null;
+			Destroy(countDown);
+			if (objCountDown == countDown) {
+				objCountDown = null;
+			}
 		});
 	}
 
@@ -1097,6 +1102,7 @@ public class GameManager : MonoBehaviour {
 		// DOTween.PauseAll also freezes the countdown and score popups, so the danger timer
 		// display stays in step with the stopped game.
 		DOTween.PauseAll ();
+		seq.Play ();
 
 		Play (sndPause);
 		status = GmStatus.Paused;
@@ -1190,6 +1196,7 @@ public class GameManager : MonoBehaviour {
 		string FULLPATH = Application.persistentDataPath + "/" + FILENAME;
 		// The capture is written asynchronously under persistentDataPath. The loop waits up to 60
 		// frames for the file to appear before sharing.
+		File.Delete (FULLPATH);
 		Application.CaptureScreenshot (FILENAME);
 
 		Debug.Log ("FULLPATH=" + FULLPATH);

@@ -32,6 +32,10 @@ namespace DG.Tweening {
 			isKilled = true;
 		}
 
+		public void Play () {
+			isPaused = false;
+		}
+
 		internal void Step (float dt) {
 			elapsed += dt;
 			Goto (elapsed);

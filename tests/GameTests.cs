@@ -161,9 +161,15 @@ public class GameTests {
 		SpawnColumn (5);
 		Run ("wait 1.5");
 		Assert.Equal (1, gm.dangerSphereCount);
-		Run ("swipe 5 7", "wait 3");
+		Run ("swipe 5 7", "wait 0.5");
 		Assert.Equal (0, gm.dangerSphereCount);
+		// A new danger before the first countdown would have ended keeps its own countdown.
+		Spawn (0, 3.5f, 7);
+		Spawn (0, 4.5f, 7);
+		Run ("wait 2.3");
+		Assert.Equal (1, gm.dangerSphereCount);
 		Assert.Equal (GameManager.GmStatus.Game, gm.status);
+		Assert.Contains ("1", Messages ());
 	}
 
 	[Fact]
@@ -194,9 +200,11 @@ public class GameTests {
 		Run ("press DidPressedCancelButton", "wait 0.6");
 		Assert.Equal (GameManager.GmStatus.Game, gm.status);
 		Assert.NotEmpty (Spheres ());
-		Run ("press DidPressedMenuButton", "wait 0.6", "press DidPressedGoTitleButton", "wait 1.5");
+		Spawn (2, -4.5f, 2, 3);
+		Run ("swipe 2 3", "press DidPressedMenuButton", "wait 0.6", "press DidPressedGoTitleButton", "wait 3");
 		Assert.Equal (GameManager.GmStatus.Title, gm.status);
 		Assert.Empty (Spheres ());
+		Assert.Empty (Messages ());
 	}
 
 	[Fact]
