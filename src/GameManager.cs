@@ -556,7 +556,6 @@ public class GameManager : MonoBehaviour {
 		// after a full interval.
 		secToSpawn = Time.deltaTime;
 		countSpawn = 0;
-		countSpawn = 0;
 		secAfterLastErase = 0;
 		secDanger = 0;
 		dangerSphereCount = 0;
