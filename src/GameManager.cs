@@ -222,7 +222,7 @@ public class GameManager : MonoBehaviour {
 		/*
 		 * カメラの大きさを自動調整
 		 */
-		float aspect = (float)Screen.width / (float)Screen.height;
+		float aspect = (float)Screen.width / Screen.height;
 		float sz = 5.0f;
 		if (aspect < 0.6) {
 			// Screens narrower than 0.6 get a larger orthographic size so the play area still fits
@@ -499,7 +499,7 @@ public class GameManager : MonoBehaviour {
 
 		// This defaults to 1 rather than 0, to match the "< 2 shows --" rule and so that any power
 		// above 1 counts as a new record.
-		MaxFactor = (long)Utilities.GetLong ("MaxFactor", 1);
+		MaxFactor = Utilities.GetLong ("MaxFactor", 1);
 		MaxFactorStr = PlayerPrefs.GetString ("MaxFactorStr", "--");
 
 		MaxSum = Utilities.GetLong ("MaxSum");
@@ -641,9 +641,7 @@ public class GameManager : MonoBehaviour {
 
 			//最大乗数記録
 			if (factor > MaxFactor) {
-				string strMaxFactor = string.Empty + factorBase + "^" + factorPower;
-
-				UpdateMaxFactorStr (strMaxFactor);
+				UpdateMaxFactorStr (string.Empty + factorBase + "^" + factorPower);
 				UpdateMaxFactor (factor);
 			}
 		}
@@ -673,15 +671,14 @@ public class GameManager : MonoBehaviour {
 			numbers [i] = spSphere2.Number;
 		}
 
-		var len = numbers.Length;
-		for (var i = 0; i < len; i++) {
+		for (var i = 0; i < numbers.Length; i++) {
 			SphereManager spSphere2 = linkedSpheres[i].GetComponent<SphereManager> ();
 			linkVector += spSphere2.transform.position;
 			spSphere2.Status = SphereManager.SpStatus.Erased;
 		}
 		// The score popup appears at the average position of the erased spheres.
 		linkVector /= linkedSpheres.Count;
-		PlayMulti (sndErased, len, 0.1f);
+		PlayMulti (sndErased, numbers.Length, 0.1f);
 
 		long sum;
 		int factorBase;
@@ -848,16 +845,15 @@ public class GameManager : MonoBehaviour {
 
 		float scale = 5f;
 
-		int sec = secToDie;
 		objCountDown = Instantiate (messagePrefab, new Vector3 (1.3f, 2.6f, -1.0f), Quaternion.identity) as GameObject;
 		TextMesh textMesh = objCountDown.GetComponent<TextMesh> ();
 		textMesh.color = Color.red;
 		textMesh.fontSize = 100;
 		Sequence mySequence = DOTween.Sequence ();
 
-		// The loop runs sec + 1 times so the numbers go from sec down to 0. Each step lasts 0.01 +
-		// 0.5 + 0.49 = 1 second, so the digits line up with the 3-second limit checked in Update.
-		for (int i = 0; i < sec + 1; i++) {
+		// The loop runs secToDie + 1 times so the numbers go from secToDie down to 0. Each step lasts
+		// 0.01 + 0.5 + 0.49 = 1 second, so the digits line up with the 3-second limit checked in Update.
+		for (int i = 0; i < secToDie + 1; i++) {
 			//一旦リセット
 			mySequence.Append (textMesh.transform.DOScale (scale * 0.1f, 0.01f));
 			mySequence.Join (textMesh.transform.DOLocalMoveX (1.3f, 0.01f));
@@ -865,7 +861,7 @@ public class GameManager : MonoBehaviour {
 				() => textMesh.color,
 				n => textMesh.color = n,
 				0, 0.00f));
-			mySequence.Join (DOTween.To (() => textMesh.text, n => textMesh.text = n, string.Empty + (sec - i), 0.00f));
+			mySequence.Join (DOTween.To (() => textMesh.text, n => textMesh.text = n, string.Empty + (secToDie - i), 0.00f));
 
 			//数値を表示
 			mySequence.Append (textMesh.transform.DOScale (0.1f, 0.5f));
@@ -1163,8 +1159,7 @@ public class GameManager : MonoBehaviour {
 
 	public void Play(AudioClip[] audioClips)
 	{
-		int n = audioClips.Length;
-		audioSource.PlayOneShot (audioClips[UnityEngine.Random.Range(0, n)]);
+		audioSource.PlayOneShot (audioClips[UnityEngine.Random.Range(0, audioClips.Length)]);
 	}
 
 	public void PlayMulti(AudioClip audioClip, int count = 1, float delay = 0.1f)
