@@ -624,7 +624,7 @@ public class GameManager : MonoBehaviour {
 			// The power goes through double and is clamped at 2^63, so a huge power becomes
 			// long.MaxValue instead of wrapping to a negative long.
 			double temp = Math.Pow (numbers [i], powers [i]);
-			if (temp >= 9223372036854775807.0) {
+			if (temp >= long.MaxValue) {
 				factor = long.MaxValue;
 			} else {
 				factor = (long)temp;
@@ -1061,7 +1061,7 @@ public class GameManager : MonoBehaviour {
 		btnPause.SetActive (true);
 		seq.Kill ();
 		var image = btnResume.GetComponent<Image> ();
-		image.color = new Color (1.0f, 1.0f, 1.0f, 1.0f);
+		image.color = Color.white;
 
 		ResumePhysics ();
 
