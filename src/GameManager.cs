@@ -136,7 +136,7 @@ public class GameManager : MonoBehaviour {
 		get { return maxFactor; }
 		set {
 			maxFactor = value;
-			// The stored default is 1 (see LoadPlayserPrefs), so anything under 2 means no power
+			// The stored default is 1 (see LoadPlayerPrefs), so anything under 2 means no power
 			// has been recorded yet.
 			txtMaxFactor.GetComponent<Text> ().text = (value < 2) ? "--" : string.Format ("{0}", value);
 			txtMaxFactor.GetComponent<Text> ().color = (maxFactor == long.MaxValue) ? Color.red : Color.yellow;
@@ -285,7 +285,7 @@ public class GameManager : MonoBehaviour {
 			// Each "Before/After" case starts an animation, then parks in WaitingAnime so the case
 			// runs only once. The animation callback sets the next status when it finishes.
 			status = GmStatus.WaitingAnime;
-			LoadPlayserPrefs ();
+			LoadPlayerPrefs ();
 
 			musicManager.PlayMusic(MusicManager.MsType.musTitle);
 			break;
@@ -488,7 +488,7 @@ public class GameManager : MonoBehaviour {
 		stxtCancel.GetComponent<Text> ().text = "キャンセル";
 	}
 
-	public void LoadPlayserPrefs()
+	public void LoadPlayerPrefs()
 	{
 		MaxScore = Utilities.GetLong ("MaxScore");
 
@@ -615,7 +615,7 @@ public class GameManager : MonoBehaviour {
 			}
 		}
 
-		long maxFactor = 1;		// 前回計算された一番高い乗数
+		long largestFactor = 1;		// 前回計算された一番高い乗数
 		for (int i = 0; i < numbers.Length; i++) {
 			if (powers [i] == 1) {
 				continue;
@@ -623,18 +623,18 @@ public class GameManager : MonoBehaviour {
 
 			// The power goes through double and is clamped at 2^63, so a huge power becomes
 			// long.MaxValue instead of wrapping to a negative long.
-			double temp = Math.Pow (numbers [i], powers [i]);
-			if (temp >= long.MaxValue) {
+			double rawFactor = Math.Pow (numbers [i], powers [i]);
+			if (rawFactor >= long.MaxValue) {
 				factor = long.MaxValue;
 			} else {
-				factor = (long)temp;
+				factor = (long)rawFactor;
 			}
 
 			// The out parameters factorBase and factorPower follow the largest power. The out
 			// factor keeps the last power computed, and stays 1 only when nothing repeats; callers
 			// use factor == 1 only to tell "no repeats".
-			if (factor > maxFactor) {
-				maxFactor = factor;
+			if (factor > largestFactor) {
+				largestFactor = factor;
 				factorBase = numbers [i];
 				factorPower = powers [i];
 			}
@@ -646,10 +646,10 @@ public class GameManager : MonoBehaviour {
 			}
 		}
 
-		// If dividing back does not give maxFactor, the multiplication overflowed, so the point is
-		// pinned to long.MaxValue.
-		long point = maxFactor * sum;
-		if (point / sum != maxFactor) {
+		// If dividing back does not give largestFactor, the multiplication overflowed, so the point
+		// is pinned to long.MaxValue.
+		long point = largestFactor * sum;
+		if (point / sum != largestFactor) {
 			point = long.MaxValue;
 		}
 		return point;
@@ -667,14 +667,14 @@ public class GameManager : MonoBehaviour {
 
 		var numbers = new int[linkedSpheres.Count];
 		for (var i = 0; i < numbers.Length; i++) {
-			SphereManager spSphere2 = linkedSpheres[i].GetComponent<SphereManager> ();
-			numbers [i] = spSphere2.Number;
+			SphereManager spSphere = linkedSpheres[i].GetComponent<SphereManager> ();
+			numbers [i] = spSphere.Number;
 		}
 
 		for (var i = 0; i < numbers.Length; i++) {
-			SphereManager spSphere2 = linkedSpheres[i].GetComponent<SphereManager> ();
-			linkVector += spSphere2.transform.position;
-			spSphere2.Status = SphereManager.SpStatus.Erased;
+			SphereManager spSphere = linkedSpheres[i].GetComponent<SphereManager> ();
+			linkVector += spSphere.transform.position;
+			spSphere.Status = SphereManager.SpStatus.Erased;
 		}
 		// The score popup appears at the average position of the erased spheres.
 		linkVector /= linkedSpheres.Count;
