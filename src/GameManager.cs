@@ -807,10 +807,10 @@ public class GameManager : MonoBehaviour {
 		// values near 0 most likely, so small numbers come more often than large ones. The result
 		// runs from 2 up to maxNumber - 1. At level 1, maxNumber is 100, so numbers fall in 2..99.
 		int number = (int)(Mathf.Abs((UnityEngine.Random.value +UnityEngine.Random.value +UnityEngine.Random.value +UnityEngine.Random.value +UnityEngine.Random.value) / 5.0f * 2 - 1.0f) * (maxNumber - 2)) + 2;
+		// Spawns start out of sight above the play area at the top centre.
 		SphereManager.SpawnSphere (number, new Vector3 (0, 5.6f, 0));
 		Play (sndPop);
 
-		// Spawns start out of sight above the play area at the top centre.
 		countSpawn++;
 		// countSpawn is never reset on level up, so the thresholds are cumulative. Level 1 rises
 		// after the 21st spawn, level 2 after the 41st, and so on. Levels stop rising at 10.
